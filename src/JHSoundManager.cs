@@ -246,13 +246,17 @@ namespace Belvovan.Audio {
 		}
 		#endregion
 		#region Private
-		private void StartEmitter(AudioEmitter e, float volumeMultiplier) { StartSource(e.Source, e.Cue, volumeMultiplier); }
+		private void StartEmitter(AudioEmitter e, float volumeMultiplier) {
+			// Counts as playing until the delayed start, so Update does not release it meanwhile.
+			e.IsScheduledForPlaying = e.Cue.DelayTime > 0f;
+			StartSource(e.Source, e.Cue, volumeMultiplier, e);
+		}
 		public void ForceReleaseAllEmitters() {
 			foreach (AudioEmitter emitter in EmitterPool) {
 				ReleaseEmitter(emitter);
 			}
 		}
-		public static void StartSource(AudioSource source, JHSoundCue cue, float volumeMultiplier) {
+		public static void StartSource(AudioSource source, JHSoundCue cue, float volumeMultiplier, AudioEmitter emitter = null) {
 			source.clip = cue.GetRandomClip();
 			// Pitch is 1 plus a random offset; a range of (-0.1, 0.1) gives 0.9 to 1.1.
 			source.pitch = 1f + UnityEngine.Random.Range(cue.PitchOffsetRange.x, cue.PitchOffsetRange.y);
@@ -273,14 +277,15 @@ namespace Belvovan.Audio {
 				}
 				// The coroutine runs on the shared host, so it continues when the caller's object
 				// is destroyed; the source may be destroyed before it plays.
-				DelayCoroutineHost.StartCoroutine(PlayAudioSourceWithDelay(source, cue.DelayTime));
+				DelayCoroutineHost.StartCoroutine(PlayAudioSourceWithDelay(source, cue.DelayTime, emitter));
 			}
 			else {
 				source.Play();
 			}
 		}
-		private static IEnumerator PlayAudioSourceWithDelay(AudioSource source, float delayTime) {
+		private static IEnumerator PlayAudioSourceWithDelay(AudioSource source, float delayTime, AudioEmitter emitter) {
 			yield return new WaitForSeconds(delayTime);
+			if (emitter != null) { emitter.IsScheduledForPlaying = false; }
 			source.Play();
 		}
 		#endregion
