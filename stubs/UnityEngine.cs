@@ -179,7 +179,6 @@ namespace UnityEngine {
 		public static float Log10(float f) => (float)Math.Log10(f);
 	}
 	public static class Debug {
-		public static void Log(object message) { Console.WriteLine(message); }
 		public static void LogWarning(object message) { Console.WriteLine("Warning: " + message); }
 		public static void LogWarningFormat(string format, params object[] args) { LogWarning(string.Format(format, args)); }
 		public static void LogError(object message) { Console.WriteLine("Error: " + message); }
