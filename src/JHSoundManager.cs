@@ -213,6 +213,8 @@ namespace Belvovan.Audio {
 				return default;
 			}
 			emitter.Cue = cue;
+			// A stolen emitter may still follow the transform it last played on.
+			emitter.Source.transform.parent = EmitterParent;
 			emitter.Source.transform.position = position;
 			StartEmitter(emitter, volumeMultiplier);
 			return emitter;

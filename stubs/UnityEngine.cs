@@ -18,10 +18,11 @@ namespace UnityEngine {
 		public override int GetHashCode() => base.GetHashCode();
 		/// <summary>
 		/// At once, not at the end of the frame; a GameObject takes its components and its
-		/// children's GameObjects with it.
+		/// children's GameObjects with it, and a MonoBehaviour gets OnDestroy.
 		/// </summary>
 		public static void Destroy(Object obj) {
 			if (obj is null || obj.Destroyed) { return; }
+			if (obj is MonoBehaviour behaviour) { Engine.Call(behaviour, "OnDestroy"); }
 			if (obj is GameObject gameObject) {
 				foreach (GameObject child in Live.OfType<GameObject>().Where(o => ReferenceEquals(o.transform.parent, gameObject.transform)).ToList()) { Destroy(child); }
 				foreach (Component component in gameObject.Components) { Destroy(component); }
@@ -76,6 +77,7 @@ namespace UnityEngine {
 	public class MonoBehaviour : Behaviour {
 		internal bool Started;
 		public Coroutine StartCoroutine(IEnumerator routine) {
+			if (Destroyed) { throw new MissingReferenceException("The " + GetType().Name + " on " + name + " has been destroyed."); }
 			var coroutine = new Coroutine { Routine = routine, Owner = this };
 			Engine.Step(coroutine);
 			return coroutine;
@@ -84,6 +86,9 @@ namespace UnityEngine {
 	}
 	public class ScriptableObject : Object {
 		public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+	}
+	public class MissingReferenceException : Exception {
+		public MissingReferenceException(string message) : base(message) { }
 	}
 	public sealed class WaitForSeconds {
 		internal readonly float Seconds;
@@ -116,7 +121,7 @@ namespace UnityEngine {
 			if (!coroutine.Routine.MoveNext()) { Coroutines.Remove(coroutine); return; }
 			coroutine.WakeTime = time + (coroutine.Routine.Current is WaitForSeconds wait ? wait.Seconds : 0f);
 		}
-		private static void Call(MonoBehaviour behaviour, string method) {
+		internal static void Call(MonoBehaviour behaviour, string method) {
 			behaviour.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(behaviour, null);
 		}
 	}

@@ -196,7 +196,9 @@ namespace Belvovan.Audio.Tests {
 			Assert.False(Source().isPlaying);
 			Engine.Frame(0.25f);
 			Assert.True(Source().isPlaying);
+			// Destroyed while its emitter is allocated, the player is no longer called back.
 			UnityEngine.Object.Destroy(door);
+			Engine.Frame(0.25f);
 		}
 	}
 }

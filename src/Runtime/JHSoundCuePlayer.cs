@@ -19,6 +19,9 @@ namespace Belvovan.Audio.Runtime
 		private void Start() {
 			if (this.PlayOnStart) { this.Play(); }
 		}
+		private void OnDestroy() {
+			if (this.ActiveEmitter != null) { this.ActiveEmitter.EventForceStopped -= OnEmitterForceStopped; }
+		}
 		private void Play() {
 			// Cancels a pending retrigger so the cue does not start twice.
 			if (DelayedPlayCoroutine != default) { this.StopCoroutine(DelayedPlayCoroutine); DelayedPlayCoroutine = default; }
