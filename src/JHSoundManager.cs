@@ -172,20 +172,20 @@ namespace Belvovan.Audio {
 				Debug.LogWarningFormat("Trying to play a null sound cue!");
 				return default;
 			}
-			return Play(cue, new Vector3(0f, 0f, 0f));
+			return Play(cue, Vector3.zero);
 		}
 		public AudioEmitter Play(AudioEmitter emitter, JHSoundCue cue) {
 			if (cue == null) {
 				Debug.LogWarningFormat("Trying to play a null sound cue!");
 				return default;
 			}
-			return Play(emitter, cue, new Vector3(0f, 0f, 0f));
+			return Play(emitter, cue, Vector3.zero);
 		}
 		public AudioEmitter[] PlayAll(JHSoundCue[] cues) {
 			if (cues == null) { return default; }
 			AudioEmitter[] result = new AudioEmitter[cues.Length];
 			for (int i = 0; i < cues.Length; ++i) {
-				result[i] = Play(cues[i], new Vector3(0f, 0f, 0f));
+				result[i] = Play(cues[i], Vector3.zero);
 			}
 			return result;
 		}
