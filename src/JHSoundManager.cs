@@ -57,15 +57,15 @@ namespace Belvovan.Audio {
 		}
 		private void SetupMixerGroups() {
 			Type enumType = typeof(JHSoundCue.SoundCategory);
-			Array groups = Enum.GetValues(enumType);
-			foreach (var group in groups) {
-				string name = Enum.GetName(enumType, group);
+			Array categories = Enum.GetValues(enumType);
+			foreach (JHSoundCue.SoundCategory category in categories) {
+				string name = Enum.GetName(enumType, category);
 				// Each enum name must match a mixer group name; only the first match is used.
 				AudioMixerGroup[] foundGroups = Mixer.FindMatchingGroups(name);
 				// A missing group leaves that category out of the map, and StartSource then throws
 				// on lookup for it.
 				if (foundGroups.Length == 0) { Debug.LogError("Could not find mixer group with name: " + name); }
-				else { MixerGroups[(JHSoundCue.SoundCategory)group] = foundGroups[0]; }
+				else { MixerGroups[category] = foundGroups[0]; }
 			}
 		}
 		public AudioMixerGroup GetMixerGroup(JHSoundCue.SoundCategory category) {
