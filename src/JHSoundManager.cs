@@ -112,10 +112,10 @@ namespace Belvovan.Audio {
 			}
 		}
 		private AudioSource CreateAudioSource() {
-			GameObject emitter = new GameObject("SoundEmitter");
-			emitter.hideFlags = HideFlags.HideAndDontSave;
-			emitter.transform.parent = EmitterParent;
-			return emitter.AddComponent<AudioSource>();
+			GameObject emitterObject = new GameObject("SoundEmitter");
+			emitterObject.hideFlags = HideFlags.HideAndDontSave;
+			emitterObject.transform.parent = EmitterParent;
+			return emitterObject.AddComponent<AudioSource>();
 		}
 		#region Emitter
 		private bool IsEmitterFreeForRelease(AudioEmitter emitter) => emitter.IsPoolable && !emitter.IsPlaying;
